@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using Aspose.Email.Mail;
+using Aspose.Email.PopEmail;
+using CommonAPI;
+using LocalOprations;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using RestSharp;
+
+namespace MOCommunicator
+{
+    public class Domain
+    {
+        public string id { get; set; }
+        public bool isDefault { get; set; }
+        public bool isVerified { get; set; }
+    }
+
+    public class DomainResponse
+    {
+        public List<Domain> value { get; set; }
+    }
+}
