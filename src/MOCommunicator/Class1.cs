@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using ThreadTask = System.Threading.Tasks.Task;
-using static MOCommunicator.SPOperations;
+using static MOCommunicator.SitesOperations;
 namespace MOCommunicator
 {
     public class Class1

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using static LocalOprations.CHelper;
 using System.Text.Json.Nodes;
 
 namespace MOCommunicator

@@ -733,7 +733,7 @@ namespace MOCommunicator
                 response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     return client.Execute(request);
-                }, ref error1);
+                }, ref error1, logger);
 
                 if (!string.IsNullOrEmpty(error1))
                 {

@@ -102,4 +102,20 @@ namespace MOCommunicator
         public string? Type { get; set; }
         public string? Number { get; set; }
     }
+
+    public class EmailAddress
+    {
+        public string? name { get; set; }
+        public string? address { get; set; }
+    }
+
+    public class physicalAddress
+    {
+        public string? type { get; set; }
+        public string? street { get; set; }
+        public string? city { get; set; }
+        public string? state { get; set; }
+        public string? countryOrRegion { get; set; }
+        public string? postalCode { get; set; }
+    }
 }
