@@ -105,6 +105,8 @@ namespace Backend
                 isTasksSelected = job.isTasksSelected
             };
             LogGenerator logger = new LogGenerator(moduleName, jobId);
+            var executionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), jobId);
+            new OneDriveEnurum(null, logger, executionHandler).startBackup(tempJob, logger).Wait();
         }
     }
 }
