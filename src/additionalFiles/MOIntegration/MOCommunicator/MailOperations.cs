@@ -253,8 +253,8 @@ namespace MOCommunicator
 
             try
             {
-                string url = $"https://graph.microsoft.com/v1.0/{UserId}/mailfolders/{ParentFolderId}/messages";
-                url = HttpUtility.UrlEncode(url);
+                string url = $"https://graph.microsoft.com/v1.0/users/{UserId}/mailfolders/{ParentFolderId}/messages";
+                string json = ConvertMapiMsgToJson(mapi, ref Error);
 
                 for (int attempt = 0; attempt < 3; attempt++)
                 {
@@ -275,6 +275,7 @@ namespace MOCommunicator
 
                         var request = new RestRequest(url, Method.Post);
                         request.AddHeader("Authorization", $"Bearer {token}");
+                        request.AddStringBody(json, RestSharp.ContentType.Json);
 
                         m_objLogger?.WriteLog("[INFO] Sending mail upload request.", 272, "UploadMsg");
 
