@@ -142,7 +142,7 @@ namespace GraphStub
                 path = $"drives/{drive["id"]}{match.Groups[2].Value}";
             }
             path = Regex.Replace(path, @"^sites/[^/]+/drives/([^/]+)/(.+)$", "drives/$1/$2", Options);
-            path = Regex.Replace(path, @"^drives/([^/]+)/root(?=$|/|:)", "drives/$1/items/root-$1", Options);
+            path = Regex.Replace(path, @"^drives/([^/]+)/(?:items/)?root(?=$|/|:)", "drives/$1/items/root-$1", Options);
 
             // A drive item addressed by a path below another: items/{parent}:/{a/b}:[/action]
             match = Regex.Match(path, @"^drives/([^/]+)/items/([^/:]+):/([^:]+):?(/.*)?$", Options);
