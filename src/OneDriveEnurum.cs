@@ -104,7 +104,7 @@ public partial class OneDriveEnurum
                 return;
             }
 
-            string localPath = Path.Combine(UserID.destination, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+            string localPath = Path.Combine(UserID.destination, userId, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 
             var drive = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler);
             var items = drive.GetItems("", userId, ref error);

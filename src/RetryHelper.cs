@@ -112,7 +112,7 @@ namespace MOCommunicator
                     }
                     if (cExecutionStatus != null && cExecutionStatus.GetCurrentJobStatus() == StatusEnum.STOPPING)
                     {
-                        logger.WriteLog("Job stopping requested. Exiting folder enumeration.");
+                        logger?.WriteLog("Job stopping requested. Exiting folder enumeration.");
                         return new RestResponse();
                     }
 
@@ -122,7 +122,7 @@ namespace MOCommunicator
 
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        logger.WriteLog($"Token expired (401 Unauthorized), retrying... Attempt {attempt + 1}/{maxRetries}");
+                        logger?.WriteLog($"Token expired (401 Unauthorized), retrying... Attempt {attempt + 1}/{maxRetries}");
                         if (attempt < maxRetries - 1)
                         {
                             Thread.Sleep(10000);
@@ -157,7 +157,7 @@ namespace MOCommunicator
                     // Exception from SDK (network / timeout)
                     bool isSdkException =
                         response != null &&
-                        response.ErrorException != null;
+                        response.ErrorException != null && response.StatusCode == (HttpStatusCode)0;
 
                     // HTTP 0 (connection reset / network failure)
                     bool isNetworkZero =
@@ -166,7 +166,7 @@ namespace MOCommunicator
 
                     bool isBadRequest = response != null && response.StatusCode == HttpStatusCode.BadRequest;
 
-                    bool isNotValidErrorManually = response != null && response.ResponseStatus != ResponseStatus.Completed;
+                    bool isNotValidErrorManually = response != null && response.ResponseStatus != ResponseStatus.Completed && response.StatusCode == (HttpStatusCode)0;
 
                     // Allowed to retry only when system-level retry triggers occur
                     bool canRetry = isServiceUnavailable || isNetworkZero || isSdkException || isNotValidErrorManually || BForce;
@@ -191,7 +191,7 @@ namespace MOCommunicator
                             }
                         }
 
-                        logger.WriteLog($"[Error] throttle  attempt {attempt} retry after {delayMs / 1000}s ");
+                        logger?.WriteLog($"[Error] throttle  attempt {attempt} retry after {delayMs / 1000}s ");
                         if (attempt < maxRetries)
                         {
                             Thread.Sleep(delayMs);
@@ -202,7 +202,7 @@ namespace MOCommunicator
                     // Retry allowed by system policy
                     if ((canRetry) && attempt < maxRetries)
                     {
-                        logger.WriteLog($"[Error] Something went wrong ( RETRY ACTIVE) Error attempt {attempt} retry after {defaultDelayMilliseconds / 1000}s ");
+                        logger?.WriteLog($"[Error] Something went wrong ( RETRY ACTIVE) Error attempt {attempt} retry after {defaultDelayMilliseconds / 1000}s ");
                         Thread.Sleep(defaultDelayMilliseconds);
                         continue;
                     }
@@ -211,7 +211,7 @@ namespace MOCommunicator
                     // Bad request → fail fast
                     if (isBadRequest)
                     {
-                        logger.WriteLog("[Error] Bad request  invalid " + error + " ");
+                        logger?.WriteLog("[Error] Bad request  invalid " + error + " ");
                         return response;
                     }
 
@@ -227,7 +227,7 @@ namespace MOCommunicator
                         error += " - Max retry attempts reached.";
                     }
                     Thread.Sleep(defaultDelayMilliseconds);
-                    logger.WriteLog($" sleeped for {defaultDelayMilliseconds} mile seconds ");
+                    logger?.WriteLog($" sleeped for {defaultDelayMilliseconds} mile seconds ");
 
                 }
             }

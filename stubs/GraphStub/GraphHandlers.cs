@@ -113,7 +113,7 @@ namespace GraphStub
             var match = Regex.Match(path, @"^sites/([^/:]+):(/[^:]*?)(?::(/.*)?)?$", Options);
             if (match.Success)
             {
-                var site = m_Collections.Where(c => Regex.IsMatch(c.Key, @"^sites(/[^/]+/sites)?$")).SelectMany(c => c.Value)
+                var site = m_Collections.Where(c => Regex.IsMatch(c.Key, @"^sites(/[^/]+/sites)*$")).SelectMany(c => c.Value)
                     .FirstOrDefault(s => Uri.TryCreate(s["webUrl"]?.ToString(), UriKind.Absolute, out var url)
                         && Same(url.Host, match.Groups[1].Value) && Same(url.AbsolutePath.TrimEnd('/'), match.Groups[2].Value.TrimEnd('/')));
                 if (site == null)
@@ -213,13 +213,15 @@ namespace GraphStub
                 return Reply.Of(201, Output(user));
             }
 
+            match = Regex.Match(path, @"^users/([^/]+)/messages$", Options);
+            if (match.Success && method == "GET")
+            {
+                return List(version, path, request, Messages(match.Groups[1].Value).ToList());
+            }
             match = Regex.Match(path, @"^users/([^/]+)/messages/([^/]+)(/\$value)?$", Options);
             if (match.Success && method == "GET")
             {
-                var user = Find("users", match.Groups[1].Value);
-                string prefix = $"users/{user?["id"]}/mailfolders/".ToLowerInvariant();
-                var message = m_Collections.Where(c => c.Key.StartsWith(prefix) && c.Key.EndsWith("/messages")).SelectMany(c => c.Value)
-                    .FirstOrDefault(m => Same(m["id"], match.Groups[2].Value));
+                var message = Messages(match.Groups[1].Value).FirstOrDefault(m => Same(m["id"], match.Groups[2].Value));
                 if (message == null)
                 {
                     return Reply.Error(404, "ErrorItemNotFound", "The specified object was not found in the store.");
@@ -230,6 +232,14 @@ namespace GraphStub
             }
 
             return Generic(version, path, request, body);
+        }
+
+        // Every message of a user's mail folders, child folders included.
+        private IEnumerable<JsonObject> Messages(string userId)
+        {
+            var user = Find("users", userId);
+            string prefix = $"users/{user?["id"]}/mailfolders/".ToLowerInvariant();
+            return m_Collections.Where(c => c.Key.StartsWith(prefix) && c.Key.EndsWith("/messages")).SelectMany(c => c.Value);
         }
 
         private Reply DriveItem(string driveId, JsonObject item, string part, string versionId, string version, string path, HttpRequest request, byte[] body)
@@ -371,10 +381,11 @@ namespace GraphStub
             }
         }
 
-        private Reply List(string version, string collectionPath, HttpRequest request)
+        private Reply List(string version, string collectionPath, HttpRequest request, List<JsonObject> list = null)
         {
-            var list = Collection(collectionPath);
-            int top = int.TryParse(request.Query["$top"], out int t) && t > 0 ? t : DefaultPageSize;
+            list ??= Collection(collectionPath);
+            int top = int.TryParse(request.Query["$top"], out int t) && t > 0 ? t
+                : collectionPath.EndsWith("/children", StringComparison.OrdinalIgnoreCase) ? ChildrenPageSize : DefaultPageSize;
             int skip = int.TryParse(request.Query["$skip"], out int s) && s > 0 ? s : 0;
             var page = new JsonArray(list.Skip(skip).Take(top).Select(i => (JsonNode)Select(Output(i), request)).ToArray());
             var result = new JsonObject
@@ -467,12 +478,13 @@ namespace GraphStub
             }
             foreach (var attachment in message["attachments"]?.AsArray() ?? new JsonArray())
             {
-                builder.Attachments.Add(attachment["name"]?.ToString() ?? "attachment", Convert.FromBase64String(attachment["contentBytes"].ToString()),
+                var part = (MimePart)builder.Attachments.Add(attachment["name"]?.ToString() ?? "attachment", Convert.FromBase64String(attachment["contentBytes"].ToString()),
                     ContentType.Parse(attachment["contentType"]?.ToString() ?? "application/octet-stream"));
+                part.ContentTransferEncoding = ContentEncoding.Base64;
             }
             mime.Body = builder.ToMessageBody();
             using var output = new MemoryStream();
-            mime.WriteTo(output);
+            mime.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, output);
             return output.ToArray();
         }
 

@@ -13,6 +13,8 @@ namespace GraphStub
     {
         private const string GraphHost = "https://graph.microsoft.com";
         private const int DefaultPageSize = 10;
+        // Graph pages a drive folder's children at 200 when no $top is given.
+        private const int ChildrenPageSize = 200;
 
         private readonly object m_objLock = new object();
         private readonly JsonArray m_Tenants;
@@ -198,7 +200,7 @@ namespace GraphStub
             }
             for (int i = 1; i < segments.Length; i += 2)
             {
-                item = Find(collectionPath, segments[i]);
+                item = Find(collectionPath, segments[i]) ?? FindNested(ref collectionPath, segments[i]);
                 if (item == null)
                 {
                     return false;
@@ -210,6 +212,26 @@ namespace GraphStub
                 }
             }
             return true;
+        }
+
+        // Graph addresses a child mail or contact folder, and a subsite, by its own id wherever it stands in the tree.
+        private JsonObject FindNested(ref string collectionPath, string id)
+        {
+            string prefix = Key(collectionPath) + "/";
+            if (!Regex.IsMatch(prefix, "(folders|sites)/$"))
+            {
+                return null;
+            }
+            foreach (var key in m_Collections.Keys.Where(k => k.StartsWith(prefix) && (k.EndsWith("/childfolders") || k.EndsWith("/sites"))))
+            {
+                var item = Find(key, id);
+                if (item != null)
+                {
+                    collectionPath = key;
+                    return item;
+                }
+            }
+            return null;
         }
 
         private static JsonObject Output(JsonObject item)

@@ -45,7 +45,7 @@ namespace Backend.Tests
             return folder;
         }
 
-        // Every file below a folder by its path under the user's backup folder (Backup/OneDrive_Backup<time>/...).
+        // Every file below a folder by its user and its path under that user's backup folder (Backup/<user>/OneDrive_Backup<time>/...).
         private static Dictionary<string, byte[]> Files(string folder)
         {
             if (!Directory.Exists(folder))
@@ -53,7 +53,7 @@ namespace Backend.Tests
                 return new Dictionary<string, byte[]>();
             }
             return Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToDictionary(
-                f => string.Join('/', Path.GetRelativePath(folder, f).Split(Path.DirectorySeparatorChar).Skip(1)), File.ReadAllBytes);
+                f => string.Join('/', Path.GetRelativePath(folder, f).Split(Path.DirectorySeparatorChar).Where((_, i) => i != 1)), File.ReadAllBytes);
         }
 
         [Fact]
@@ -82,11 +82,11 @@ namespace Backend.Tests
             Assert.Equal(3, mapping.Count);
             Assert.All(mapping, item => Assert.Equal("Running", item.Status));
             var files = Files(Path.Combine(folder, "Backup"));
-            Assert.Equal(new[] { "Photos/list.txt", "Projects/data/numbers.csv", "Projects/large.bin", "Projects/plan.txt", "readme.txt" }, files.Keys.Order());
-            Assert.Equal("step one\nstep two\n", System.Text.Encoding.UTF8.GetString(files["Projects/plan.txt"]));
-            Assert.Equal("1,2,3\n4,5,6\n", System.Text.Encoding.UTF8.GetString(files["Projects/data/numbers.csv"]));
-            Assert.Equal("beach.jpg\nhill.jpg\n", System.Text.Encoding.UTF8.GetString(files["Photos/list.txt"]));
-            Assert.Equal(large, files["Projects/large.bin"]);
+            Assert.Equal(new[] { "alex@test.com/Projects/data/numbers.csv", "alex@test.com/Projects/large.bin", "alex@test.com/Projects/plan.txt", "alex@test.com/readme.txt", "bianca/Photos/list.txt" }, files.Keys.Order());
+            Assert.Equal("step one\nstep two\n", System.Text.Encoding.UTF8.GetString(files["alex@test.com/Projects/plan.txt"]));
+            Assert.Equal("1,2,3\n4,5,6\n", System.Text.Encoding.UTF8.GetString(files["alex@test.com/Projects/data/numbers.csv"]));
+            Assert.Equal("beach.jpg\nhill.jpg\n", System.Text.Encoding.UTF8.GetString(files["bianca/Photos/list.txt"]));
+            Assert.Equal(large, files["alex@test.com/Projects/large.bin"]);
         }
 
         [Fact]

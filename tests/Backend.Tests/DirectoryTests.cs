@@ -39,7 +39,7 @@ namespace Backend.Tests
             var model = Model("nopassword");
             model.PasswordProfile = null;
             var thrown = Assert.Throws<Exception>(() => new UserOperations().CreateUser(model, Graph.Token(), ref error));
-            Assert.StartsWith("User creation failed", thrown.Message);
+            Assert.Matches("^User creation failed: .*Request_BadRequest.*'passwordProfile'", thrown.Message);
         }
 
         [Fact]

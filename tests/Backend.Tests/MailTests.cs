@@ -28,7 +28,7 @@ namespace Backend.Tests
             string error = "";
             var source = Read("alex@test.com", m_objMail.GetMailItemList("alex", "inbox", ref error).Single().MessageId);
             string json = m_objMail.ConvertMapiMsgToJson(source, ref error);
-            string folderId = NewFolder("bianca@test.com");
+            string folderId = NewFolder("bianca@test.com", NewFolder("bianca@test.com"));
 
             string newId = m_objMail.CreateMail(json, folderId, "bianca@test.com", ref error);
 
@@ -38,9 +38,9 @@ namespace Backend.Tests
             Assert.Equal("bianca@test.com", copy.SenderEmailAddress);
             Assert.Equal(new[] { "MAPI_TO alex@test.com", "MAPI_CC carl@test.com" }, copy.Recipients.Select(r => $"{r.RecipientType} {r.EmailAddress}"));
             Assert.Equal("The budget sheet is attached.", copy.Body.Trim());
-            var attachment = Assert.Single(copy.Attachments);
-            Assert.Equal("sheet.bin", attachment.DisplayName);
-            Assert.Equal(Enumerable.Range(0, 768).Select(i => (byte)(i % 256)), attachment.BinaryData);
+            Assert.Equal(new[] { "sheet.bin", "notes.txt" }, copy.Attachments.Select(a => a.DisplayName));
+            Assert.Equal(Enumerable.Range(0, 768).Select(i => (byte)(i % 256)), copy.Attachments[0].BinaryData);
+            Assert.Equal("Line one\r\nLine two\r\nLine three\r\nThe end.\r\n"u8.ToArray(), copy.Attachments[1].BinaryData);
             Assert.Equal(new DateTime(2026, 11, 3, 10, 0, 0, DateTimeKind.Utc), copy.DeliveryTime.ToUniversalTime());
         }
 
@@ -49,19 +49,20 @@ namespace Backend.Tests
         {
             string error = "";
             var message = Read("alex", "alex-budget");
-            string folderId = NewFolder("bianca");
+            string folderId = NewFolder("carl", NewFolder("carl"));
 
             for (int i = 0; i < 12; i++)
             {
-                Assert.True(m_objMail.UploadMsg(message, folderId, "bianca", ref error), error);
+                Assert.True(m_objMail.UploadMsg(message, folderId, "carl", ref error), error);
             }
 
-            var byFolder = m_objMail.GetMessages("bianca", folderId, ref error);
+            var byFolder = m_objMail.GetMessages("carl", folderId, ref error);
             Assert.True(byFolder.IsSuccess, error);
             Assert.Equal(12, byFolder.Data.Select(m => m.MessageId).Distinct().Count());
-            Assert.Equal(12, m_objMail.GetMessages("bianca", ref error, $"bianca/mailFolders/{folderId}").Data.Count);
-            Assert.Equal(12, m_objMail.GetMailItemList("bianca", folderId, ref error).Count);
-            Assert.Equal("Budget with sheet", Read("bianca", byFolder.Data[11].MessageId).Subject);
+            Assert.Equal(12, m_objMail.GetMessages("carl", ref error, $"carl/mailFolders/{folderId}").Data.Count);
+            Assert.Equal(byFolder.Data.Select(m => m.MessageId), m_objMail.GetMessages("carl", ref error, "carl").Data.Select(m => m.MessageId));
+            Assert.Equal(12, m_objMail.GetMailItemList("carl", folderId, ref error).Count);
+            Assert.Equal("Budget with sheet", Read("carl", byFolder.Data[11].MessageId).Subject);
         }
 
         [Fact]

@@ -13,7 +13,8 @@ namespace Backend.Tests
             var contacts = new ContactOprations(Graph.Tokens(), Graph.Logger("contacts"), null);
             var source = contacts.GetContactFolders(ref error, "alex").Single(f => f.displayName == "People");
             var people = contacts.GetContactItemsList(ref error, "alex", source.id);
-            string folderId = contacts.CreateContactFolder(ref error, "bianca", "Copied " + Guid.NewGuid().ToString("N"));
+            string parentId = contacts.CreateContactFolder(ref error, "bianca", "Parent " + Guid.NewGuid().ToString("N"));
+            string folderId = contacts.CreateContactFolder(ref error, "bianca", "Copied", parentId);
             Assert.False(string.IsNullOrEmpty(folderId), error);
 
             foreach (var contact in people)
@@ -28,7 +29,7 @@ namespace Backend.Tests
             Assert.Equal("eli@example.org", copies[1].secondaryEmailAddress.address);
             Assert.Equal("5 Main St|Austin|TX|73301|business", string.Join("|", copies[0].postalAddresses.Select(a => $"{a.street}|{a.city}|{a.state}|{a.postalCode}|{a.type}")));
             Assert.Equal("Boise", copies[1].postalAddresses.Single().city);
-            Assert.Contains(contacts.GetContactFolders(ref error, "bianca"), f => f.id == folderId);
+            Assert.Contains(contacts.GetContactFolders(ref error, "bianca", parentId), f => f.id == folderId);
         }
 
         [Fact]

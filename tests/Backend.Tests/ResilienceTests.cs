@@ -53,7 +53,9 @@ namespace Backend.Tests
         [Fact]
         public void BadRequestComesBackAfterOneRetry()
         {
-            var (result, calls, error) = Retry("retry-400", Response(HttpStatusCode.BadRequest), Response(HttpStatusCode.BadRequest), Response(HttpStatusCode.OK));
+            var request = new RestRequest("https://graph.microsoft.com/v1.0/users", Method.Post).AddHeader("Authorization", "Bearer " + Graph.Token()).AddJsonBody(new { displayName = "No Password" });
+            var badRequest = new RestClient().Execute(request);
+            var (result, calls, error) = Retry("retry-400", badRequest, badRequest, Response(HttpStatusCode.OK));
             Assert.Equal(HttpStatusCode.BadRequest, result.StatusCode);
             Assert.Equal(2, calls);
             Assert.Contains("BadRequest", error);

@@ -11,13 +11,15 @@ namespace Backend.Tests
         private readonly string m_Token = Graph.Token();
 
         [Fact]
-        public void SitesCarryTheirGroupVisibility()
+        public async Task SitesCarryTheirGroupVisibility()
         {
             string error = "";
             var sites = m_objSites.GetSites(m_Token, ref error, Graph.Logger("sites"));
 
             Assert.Equal("Team:Private News:Public Old:No Group Site", string.Join(" ", sites.Select(s => $"{s.Name}:{s.Visibility}")));
-            Assert.Equal("Sub", m_objSites.GetSubSites(m_Token, "site-team", ref error, null).Single().Name);
+            var sub = m_objSites.GetSubSites(m_Token, "site-team", ref error, null).Single();
+            Assert.Equal("Sub", sub.Name);
+            Assert.Equal(new[] { ("drive-sub-docs", "Documents") }, await m_objSites.GetDrivesAsync(m_Token, sub.Id, Graph.Logger("sites")));
         }
 
         [Fact]
@@ -49,14 +51,19 @@ namespace Backend.Tests
         [Fact]
         public async Task BacksUpTheDocumentsDriveTree()
         {
-            var result = await m_objSites.GetFilesFromSiteAsync(m_Token, "site-team", "Team");
-
             string backup = Path.Combine(Directory.GetCurrentDirectory(), "C:\\new\\Team_backup_" + DateTime.Now.ToString("yyyyMMdd"));
+            if (Directory.Exists(backup))
+            {
+                Directory.Delete(backup, true);
+            }
+
+            var result = await m_objSites.GetFilesFromSiteAsync(m_Token, "site-team", "Team");
             Assert.DoesNotContain(result, line => line.StartsWith("Download Error"));
             Assert.Equal("GET /items\n", File.ReadAllText(Path.Combine(backup, "Specs", "api.txt")));
             Assert.Equal("n1\nn2\n", File.ReadAllText(Path.Combine(backup, "Specs", "deep", "notes.txt")));
             Assert.Equal("Team overview\n", File.ReadAllText(Path.Combine(backup, "overview.txt")));
-            Assert.Equal(3, Directory.GetFiles(backup, "*", SearchOption.AllDirectories).Length);
+            Assert.Equal(14, Directory.GetFiles(backup, "*", SearchOption.AllDirectories).Length);
+            Assert.Equal("11\n", File.ReadAllText(Path.Combine(backup, "Specs", "deep", "page11.txt")));
         }
 
         [Fact]
