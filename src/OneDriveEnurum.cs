@@ -92,7 +92,7 @@ public partial class OneDriveEnurum
             string userId = UserID.UserId;
 
 
-            logger = new LogGenerator("UserID", string.Empty);
+            logger = new LogGenerator(userId, string.Empty);
             var objTokenHandler = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
             m_objTokenHandler = objTokenHandler;
 

@@ -30,7 +30,7 @@ namespace MOCommunicator
                 if (!response.IsSuccessful)
                 {
                     Error = response.Content;
-
+                    return strDomainName;
                 }
                 var domains = JsonConvert.DeserializeObject<DomainResponse>(response.Content);
 
@@ -39,6 +39,7 @@ namespace MOCommunicator
             }
             catch (Exception ex)
             {
+                Error = ex.Message;
             }
 
             return strDomainName;

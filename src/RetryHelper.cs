@@ -123,7 +123,7 @@ namespace MOCommunicator
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         logger?.WriteLog($"Token expired (401 Unauthorized), retrying... Attempt {attempt + 1}/{maxRetries}");
-                        if (attempt < maxRetries - 1)
+                        if (attempt < maxRetries)
                         {
                             Thread.Sleep(10000);
                             continue;

@@ -302,7 +302,7 @@ namespace MOCommunicator
                 // 🔥 Graph API payload must not include read-only or conflicting fields on create
                 contact.Id = null;
                 if (contact.createdDateTime != null)
-                    contact.Id = null;
+                    contact.createdDateTime = null;
 
                 if (contact.ODataEtag != null)
                     contact.ODataEtag = null;

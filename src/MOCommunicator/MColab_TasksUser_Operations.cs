@@ -184,38 +184,44 @@ namespace MOCommunicator
                         url = $"https://graph.microsoft.com/v1.0/users/{userId}/todo/lists/{parentFolderId}/tasks";
                     }
 
-                    HttpResponseMessage response = client.GetAsync(url).Result;
-                    string responseContent = response.Content.ReadAsStringAsync().Result;
-
-                    if (response.IsSuccessStatusCode)
+                    while (!string.IsNullOrEmpty(url))
                     {
-                        if (isRootLevel)
+                        HttpResponseMessage response = client.GetAsync(url).Result;
+                        string responseContent = response.Content.ReadAsStringAsync().Result;
+
+                        if (response.IsSuccessStatusCode)
                         {
-                            // Todo Lists return a direct "value" array
-                            var res = JsonConvert.DeserializeObject<GraphTaskFolderResponse>(responseContent);
-                            if (res?.value != null)
+                            if (isRootLevel)
                             {
-                                foreach (var item in res.value)
-                                    folderList.Add(new FolderInfo { Id = item.id, DisplayName = item.displayName });
+                                // Todo Lists return a direct "value" array
+                                var res = JsonConvert.DeserializeObject<GraphTaskFolderResponse>(responseContent);
+                                if (res?.value != null)
+                                {
+                                    foreach (var item in res.value)
+                                        folderList.Add(new FolderInfo { Id = item.id, DisplayName = item.displayName });
+                                }
+                                url = res?.nextLink;
+                            }
+                            else
+                            {
+                                // For task lists, we map the response to our list items
+                                var res = JsonConvert.DeserializeObject<GraphTaskItemResponse>(responseContent);
+                                if (res?.value != null)
+                                {
+                                    foreach (var item in res.value)
+                                        folderList.Add(new FolderInfo { Id = item.id, DisplayName = item.title });
+
+                                }
+                                url = res?.nextLink;
                             }
                         }
                         else
                         {
-                            // For task lists, we map the response to our list items
-                            var res = JsonConvert.DeserializeObject<GraphTaskFolderResponse>(responseContent);
-                            if (res?.value != null)
-                            {
-                                foreach (var item in res.value)
-                                    folderList.Add(new FolderInfo { Id = item.id, DisplayName = item.displayName });
-
-                            }
+                            // Format: Error - {Status Code} - {Response Body}
+                            error = $"[Graph Error]: {response.StatusCode} - {responseContent}";
+                            m_objLogger?.WriteLog($"GetTaskFolders failed: " + error, 297, "GetTaskFolders");
+                            break;
                         }
-                    }
-                    else
-                    {
-                        // Format: Error - {Status Code} - {Response Body}
-                        error = $"[Graph Error]: {response.StatusCode} - {responseContent}";
-                        m_objLogger?.WriteLog($"GetTaskFolders failed: " + error, 297, "GetTaskFolders");
                     }
                 }
             }
@@ -255,40 +261,45 @@ namespace MOCommunicator
                     // Construct URL to get tasks from a specific list
                     string url = $"https://graph.microsoft.com/v1.0/users/{userId}/todo/lists/{effectiveListId}/tasks";
 
-                    HttpResponseMessage response = client.GetAsync(url).Result;
-                    string responseContent = response.Content.ReadAsStringAsync().Result;
+                    while (!string.IsNullOrEmpty(url))
+                    {
+                        HttpResponseMessage response = client.GetAsync(url).Result;
+                        string responseContent = response.Content.ReadAsStringAsync().Result;
 
-                    if (response.IsSuccessStatusCode)
-                    {
-                        GraphTaskItemResponse result = JsonConvert.DeserializeObject<GraphTaskItemResponse>(responseContent);
-                        if (result != null && result.value != null)
+                        if (response.IsSuccessStatusCode)
                         {
-                            foreach (var item in result.value)
+                            GraphTaskItemResponse result = JsonConvert.DeserializeObject<GraphTaskItemResponse>(responseContent);
+                            if (result != null && result.value != null)
                             {
-                                // ⭐ SAFE null-handling for startDateTime
-                                DateTime? dt = null;
-                                if (item.startDateTime != null)
+                                foreach (var item in result.value)
                                 {
-                                    if (!string.IsNullOrEmpty(item.startDateTime.DateTime.ToString()))
+                                    // ⭐ SAFE null-handling for startDateTime
+                                    DateTime? dt = null;
+                                    if (item.startDateTime != null)
                                     {
-                                        if (DateTime.TryParse(item.startDateTime.DateTime.ToString(), out DateTime parsed))
-                                            dt = parsed;
+                                        if (!string.IsNullOrEmpty(item.startDateTime.DateTime.ToString()))
+                                        {
+                                            if (DateTime.TryParse(item.startDateTime.DateTime.ToString(), out DateTime parsed))
+                                                dt = parsed;
+                                        }
                                     }
+                                    taskItems.Add(new TaskInfo
+                                    {
+                                        Id = item.id,
+                                        Subject = item.title,
+                                        creaetedtime = dt
+                                    });
                                 }
-                                taskItems.Add(new TaskInfo
-                                {
-                                    Id = item.id,
-                                    Subject = item.title,
-                                    creaetedtime = dt
-                                });
                             }
+                            url = result?.nextLink;
                         }
-                    }
-                    else
-                    {
-                        // Format: Error - {Status Code} - {Response Body}
-                        error = $"[Graph Error]: {response.StatusCode} - {responseContent}";
-                        m_objLogger?.WriteLog($"GetTaskItemsList failed: " + error, 369, "GetTaskItemsList");
+                        else
+                        {
+                            // Format: Error - {Status Code} - {Response Body}
+                            error = $"[Graph Error]: {response.StatusCode} - {responseContent}";
+                            m_objLogger?.WriteLog($"GetTaskItemsList failed: " + error, 369, "GetTaskItemsList");
+                            break;
+                        }
                     }
                 }
             }
@@ -331,6 +342,8 @@ namespace MOCommunicator
     public class GraphTaskFolderResponse
     {
         public List<GraphTaskFolder> value { get; set; }
+        [JsonProperty("@odata.nextLink")]
+        public string nextLink { get; set; }
     }
 
 
@@ -359,6 +372,8 @@ namespace MOCommunicator
     public class GraphTaskItemResponse
     {
         public List<GraphTaskItem> value { get; set; }
+        [JsonProperty("@odata.nextLink")]
+        public string nextLink { get; set; }
     }
 
 

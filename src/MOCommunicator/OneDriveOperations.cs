@@ -118,6 +118,7 @@ namespace MOCommunicator
                     }
                     catch (Exception ex)
                     {
+                        Error = ex.Message;
                         m_objLogger.WriteLog($"Upload attampt exception {i} try for {FileName}: {ex.Message}");
                     }
                 }
@@ -251,7 +252,6 @@ namespace MOCommunicator
                     url = $"https://graph.microsoft.com/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{EncodedFilename}:/createUploadSession";
                 }
                 var client = new RestClient(url);
-                FileName = System.Uri.EscapeDataString(FileName);
                 for (int i = 0; i < 3; i++)
                 {
                     try
@@ -269,8 +269,11 @@ namespace MOCommunicator
                             request.AddHeader("Content-Type", "application/json");
                             var body = new
                             {
-                                name = FileName,
-                                ConflictBehavior = "replace"
+                                item = new Dictionary<string, string>
+                                {
+                                    ["@microsoft.graph.conflictBehavior"] = "replace",
+                                    ["name"] = FileName
+                                }
                             };
 
                             request.AddJsonBody(body);
@@ -325,7 +328,8 @@ namespace MOCommunicator
                     }
                     catch (Exception ex)
                     {
-                        m_objLogger.WriteLog($"[Exception]: failed to get uploading session url at attampt {i} ");
+                        Error = ex.Message;
+                        m_objLogger.WriteLog($"[Exception]: failed to get uploading session url at attampt {i}: {ex.Message}");
                     }
                 }
             }
@@ -428,6 +432,7 @@ namespace MOCommunicator
                     }
                     catch (Exception ex)
                     {
+                        Error = ex.Message;
                         m_objLogger.WriteLog($"Folder creation failed attampt {i}: {Error}");
                     }
                 }
@@ -466,6 +471,7 @@ namespace MOCommunicator
                 {
                     m_objLogger.WriteLog("download chunk failed " +response.Content +" ");
                     Error = response.Content;
+                    contentArray = null;
                 }
                
             }
@@ -819,7 +825,7 @@ namespace MOCommunicator
                     {
                         recipients = userEmails.Select(email => new { email }).ToArray(),
                         roles = roles, // ["read"] or ["write"]
-                        requireSignIn = false,
+                        requireSignIn = true,
                         sendInvitation = true
                     };
 

@@ -31,6 +31,7 @@ namespace MOCommunicator
             _clientId = clientId;
             _TenantId = TenantId;
             _ClientSecret = ClientSecret;
+            this.logger = logger;
         }
 
         public List<SiteInfo> GetSites(string token, ref string Error, LogGenerator logger, LocalOprations.CExecutionHandlerForBackend cExecutionStatus = null)
@@ -322,54 +323,67 @@ namespace MOCommunicator
                 Directory.CreateDirectory(localPath);
             }
 
-            var request = new RestRequest(
-                $"/v1.0/drives/{driveId}/items/{folderId}/children",
-                Method.Get);
-
-            request.AddHeader("Authorization", "Bearer " + token);
-
-            var response = await client.ExecuteAsync(request);
-
-            var result = JObject.Parse(response.Content);
-
-            if (result["value"] == null)
-                return;
-
-            foreach (var item in result["value"])
+            string nextLink = $"/v1.0/drives/{driveId}/items/{folderId}/children";
+            while (!string.IsNullOrEmpty(nextLink))
             {
-                string? name = item["name"]?.ToString();
-                string id = item["id"]?.ToString();
+                // nextLink is an absolute URL; the client already holds the base address
+                var request = new RestRequest(
+                    nextLink.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(nextLink).PathAndQuery : nextLink,
+                    Method.Get);
 
-                // FOLDER
-                if (item["folder"] != null)
+                request.AddHeader("Authorization", "Bearer " + token);
+
+                string error = "";
+                var response = RetryHelper.ExecuteWithRetry(() => client.Execute(request), ref error, logger);
+
+                if (response == null || !response.IsSuccessful || string.IsNullOrEmpty(response.Content))
                 {
-                    string folderPath = Path.Combine(localPath, ToLocalName(name));
-
-                    resultList.Add("Folder: " + folderPath);
-
-                    await TraverseFolder(
-                        token,
-                        driveId,
-                        id,
-                        folderPath,
-                        resultList,
-                        client);
+                    resultList.Add("Folder Error: " + localPath + " " + (error ?? response?.Content));
+                    return;
                 }
 
-                // FILE
-                else
+                var result = JObject.Parse(response.Content);
+
+                if (result["value"] == null)
+                    return;
+
+                nextLink = result["@odata.nextLink"]?.ToString();
+                foreach (var item in result["value"])
                 {
-                    string safeFile = ToLocalName(name);
-                    string localFile = Path.Combine(localPath, safeFile);
-                    resultList.Add("File: " + localFile);
-                    try
+                    string? name = item["name"]?.ToString();
+                    string id = item["id"]?.ToString();
+
+                    // FOLDER
+                    if (item["folder"] != null)
                     {
-                        var (size, url, fileName) = await GetFileDetailsAsync(token, driveId, id);
-                        await DownloadLargeFileInChunks(token, driveId, id, localFile,size);
+                        string folderPath = Path.Combine(localPath, ToLocalName(name));
+
+                        resultList.Add("Folder: " + folderPath);
+
+                        await TraverseFolder(
+                            token,
+                            driveId,
+                            id,
+                            folderPath,
+                            resultList,
+                            client);
                     }
-                    catch (Exception ex)
+
+                    // FILE
+                    else
                     {
-                        resultList.Add("Download Error: " + ex.Message);
+                        string safeFile = ToLocalName(name);
+                        string localFile = Path.Combine(localPath, safeFile);
+                        resultList.Add("File: " + localFile);
+                        try
+                        {
+                            var (size, url, fileName) = await GetFileDetailsAsync(token, driveId, id);
+                            await DownloadLargeFileInChunks(token, driveId, id, localFile,size);
+                        }
+                        catch (Exception ex)
+                        {
+                            resultList.Add("Download Error: " + ex.Message);
+                        }
                     }
                 }
             }
@@ -401,7 +415,7 @@ namespace MOCommunicator
             if (!response.IsSuccessful || string.IsNullOrEmpty(response.Content))
             {
                 Console.WriteLine("erorr is scomr ");
-
+                throw new Exception("Failed to get pages: " + (response.ErrorMessage ?? response.Content));
 
             }
 
@@ -467,7 +481,7 @@ namespace MOCommunicator
             string fileName = file["name"]?.ToString();
 
             // Validations
-            if (size <= 0)
+            if (size < 0)
                 throw new Exception("Invalid file size");
 
             if (string.IsNullOrEmpty(downloadUrl))
@@ -592,8 +606,10 @@ namespace MOCommunicator
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                fi.Remark = ex.Message;
+                throw;
             }
             finally
             {
@@ -637,7 +653,7 @@ namespace MOCommunicator
             try
             {
                 string error1 = "";
-                logger = new LogGenerator("migration", "wqw");
+                logger ??= new LogGenerator("migration", "wqw");
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     RestResponse response = new RestResponse();
@@ -775,7 +791,7 @@ namespace MOCommunicator
             var client = new RestClient("https://graph.microsoft.com");
             try
             {
-                 logger = new LogGenerator("d","2323");
+                 logger ??= new LogGenerator("d","2323");
                string error1 = "";
                 // get Drive ID
                 var driveRequest = new RestRequest(
@@ -886,7 +902,7 @@ namespace MOCommunicator
         {
             List<ItemDetails> itemDetails = new List<ItemDetails>();
             var client = new RestClient("https://graph.microsoft.com");
-            logger = new LogGenerator("d", "2323");
+            logger ??= new LogGenerator("d", "2323");
             try
             {
                 string error1 = "";
@@ -970,7 +986,7 @@ namespace MOCommunicator
             var client = new RestClient("https://graph.microsoft.com");
             try
             {
-                logger = new LogGenerator("dd", "2w312");
+                logger ??= new LogGenerator("dd", "2w312");
                 string error1 = "";
                 // get Drive ID
                 var driveRequest = new RestRequest(

@@ -31,13 +31,13 @@ namespace MOCommunicator
         {
             if (string.IsNullOrEmpty(m_EWSToken))
             {
-                m_objLogger.WriteLog("EWS token is empty, needs refresh.", 41, "ValidateEWSToken");
+                m_objLogger?.WriteLog("EWS token is empty, needs refresh.", 41, "ValidateEWSToken");
                 return false;
             }
 
             if (m_EWSTokenRenewalDateTime < DateTime.Now)
             {
-                m_objLogger.WriteLog("EWS token has expired, needs refresh.", 47, "ValidateEWSToken");
+                m_objLogger?.WriteLog("EWS token has expired, needs refresh.", 47, "ValidateEWSToken");
                 return false;
             }
 
@@ -52,11 +52,11 @@ namespace MOCommunicator
                
                 if (ValidateEWSToken())
                 {
-                    m_objLogger.WriteLog("EWS token is still valid, reusing cached token.", 60, "GetEWSToken");
+                    m_objLogger?.WriteLog("EWS token is still valid, reusing cached token.", 60, "GetEWSToken");
                     return m_EWSToken;
                 }
 
-                m_objLogger.WriteLog("Fetching new EWS token...", 64, "GetEWSToken");
+                m_objLogger?.WriteLog("Fetching new EWS token...", 64, "GetEWSToken");
 
                
                 RestClient client = new RestClient(
@@ -76,7 +76,7 @@ namespace MOCommunicator
                 if (!response.IsSuccessful)
                 {
                     error = response.Content ?? response.ErrorMessage;
-                    m_objLogger.WriteLog($"Failed to fetch EWS token: {error}", 83, "GetEWSToken");
+                    m_objLogger?.WriteLog($"Failed to fetch EWS token: {error}", 83, "GetEWSToken");
                     return null;
                 }
 
@@ -87,7 +87,7 @@ namespace MOCommunicator
                 if (string.IsNullOrEmpty(m_EWSToken))
                 {
                     error = "Access token not found in response.";
-                    m_objLogger.WriteLog(error, 93, "GetEWSToken");
+                    m_objLogger?.WriteLog(error, 93, "GetEWSToken");
                     return null;
                 }
 
@@ -102,7 +102,7 @@ namespace MOCommunicator
 
                 m_EWSTokenRenewalDateTime = DateTime.Now.AddSeconds(actualExpiry);
 
-                m_objLogger.WriteLog(
+                m_objLogger?.WriteLog(
                     $"EWS token fetched successfully. Valid until: {m_EWSTokenRenewalDateTime}",
                     105,
                     "GetEWSToken"
@@ -113,7 +113,7 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 error = ex.Message;
-                m_objLogger.WriteLog("Exception while fetching EWS token: " + ex.Message, 112, "GetEWSToken");
+                m_objLogger?.WriteLog("Exception while fetching EWS token: " + ex.Message, 112, "GetEWSToken");
                 return null;
             }
         }

@@ -169,7 +169,7 @@ namespace MOCommunicator
                     if (!response.IsSuccessful)
                     {
                         m_objLogger?.WriteLog($"GetEventsByCalendarId failed: {response.StatusCode} {response.Content}", "GetEventsByCalendarId");
-                        break;
+                        throw new Exception($"GetEventsByCalendarId failed: {response.StatusCode} {response.Content}");
                     }
 
                     using var doc = JsonDocument.Parse(response.Content);
@@ -196,6 +196,7 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 m_objLogger?.WriteLog($"GetEventsByCalendarId Exception: {ex}", "GetEventsByCalendarId");
+                throw;
             }
             return events;
         }

@@ -51,6 +51,14 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void FailedChunkReadGivesNoBytes()
+        {
+            string error = "";
+            Assert.Null(m_objDrive.GetBytesFromFile("carl", "no-such-file", 10, 0, 9, ref error));
+            Assert.Contains("itemNotFound", error);
+        }
+
+        [Fact]
         public void PermissionsAreAddedUpdatedAndDeleted()
         {
             string error = "";

@@ -33,7 +33,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void TaskListsAndTasks()
+        public async Task TaskListsAndTasks()
         {
             string error = "";
             var tasks = new TaskOperations(Graph.Logger("tasks"), Graph.Tokens(), null);
@@ -42,6 +42,16 @@ namespace Backend.Tests
 
             Assert.False(string.IsNullOrEmpty(listId), error);
             Assert.Contains(tasks.GetTaskFolders("alex", null, ref error), f => f.Id == listId && f.DisplayName == "Errands");
+            var titles = Enumerable.Range(0, 11).Select(i => $"Errand {i}").ToList();
+            using (var client = Graph.Client())
+            {
+                foreach (var title in titles)
+                {
+                    (await client.PostAsJsonAsync($"https://graph.microsoft.com/v1.0/users/alex/todo/lists/{listId}/tasks", new { title })).EnsureSuccessStatusCode();
+                }
+            }
+            Assert.Equal(titles, tasks.GetTaskItemsList("alex", listId, ref error).Select(t => t.Subject));
+            Assert.Equal(titles, tasks.GetTaskFolders("alex", listId, ref error).Select(f => f.DisplayName));
             var seeded = Assert.Single(tasks.GetTaskItemsList("alex", null, ref error));
             Assert.Equal("Write the report", seeded.Subject);
             Assert.Equal(new DateTime(2026, 11, 2, 9, 0, 0), seeded.creaetedtime);
@@ -73,6 +83,7 @@ namespace Backend.Tests
 
             Assert.Equal(Enumerable.Range(0, 205).Select(i => $"Meeting {i}"), events.Select(e => e.Subject));
             Assert.Equal("2026-12-01T09:00:00", events[0].Start.DateTime);
+            Assert.ThrowsAny<Exception>(() => calendar.GetEventsByCalendarId("alex", "no-such-calendar"));
         }
     }
 }

@@ -37,6 +37,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "drive-team-docs", "drive-team-other" }, (await m_objSites.GetSharePointItemsAsync(m_Token, "site-team/drives")).Select(d => d.Id));
             Assert.Equal("api.txt", (await m_objSites.GetSharePointItemsAsync(m_Token, "site-team", "drive-team-docs", specsId, Graph.Logger("sites")))[0].Name);
             Assert.Equal("Home", (await m_objSites.GetPageDetail(m_Token, "site-team")).Single().Title);
+            await Assert.ThrowsAnyAsync<Exception>(() => m_objSites.GetPageDetail(m_Token, "no-such-site"));
 
             var (size, url, name) = await m_objSites.GetFileDetailsAsync(m_Token, "drive-team-docs", api.Id);
             string folder = Directory.CreateTempSubdirectory("sites-").FullName;
@@ -62,8 +63,9 @@ namespace Backend.Tests
             Assert.Equal("GET /items\n", File.ReadAllText(Path.Combine(backup, "Specs", "api.txt")));
             Assert.Equal("n1\nn2\n", File.ReadAllText(Path.Combine(backup, "Specs", "deep", "notes.txt")));
             Assert.Equal("Team overview\n", File.ReadAllText(Path.Combine(backup, "overview.txt")));
-            Assert.Equal(14, Directory.GetFiles(backup, "*", SearchOption.AllDirectories).Length);
+            Assert.Equal(203, Directory.GetFiles(backup, "*", SearchOption.AllDirectories).Length);
             Assert.Equal("11\n", File.ReadAllText(Path.Combine(backup, "Specs", "deep", "page11.txt")));
+            Assert.Equal("200\n", File.ReadAllText(Path.Combine(backup, "Specs", "deep", "page200.txt")));
         }
 
         [Fact]
@@ -82,6 +84,8 @@ namespace Backend.Tests
             Assert.True(written.Finished);
             Assert.Equal("14", written.Progress.FileSize);
             Assert.Equal("14", written.Progress.UploadedBytes);
+            var incomplete = await Assert.ThrowsAsync<Exception>(() => m_objSites.DownloadLargeFileInChunks(m_Token, "drive-team-docs", file.Id, Path.Combine(folder, "short.txt"), file.Size + 6, new FileProgressStatus(), "sites-progress", Graph.Logger("sites")));
+            Assert.StartsWith("Incomplete download!", incomplete.Message);
 
             string stopJob = "sites-stop-" + Guid.NewGuid().ToString("N");
             Graph.Status(stopJob, StatusEnum.User_Stop);
