@@ -219,28 +219,34 @@ namespace MOCommunicator
             {
                 var client = new RestClient("https://graph.microsoft.com");
 
-                var request = new RestRequest(
-                    $"/v1.0/sites/{siteId}/drives/{driveId}/root/children",
-                    Method.Get);
-
-                request.AddHeader("Authorization", "Bearer " + token);
-
-                var response = await client.ExecuteAsync(request);
-
-                var root = JObject.Parse(response.Content);
-
-                if (root["value"] != null)
+                string url = $"/v1.0/sites/{siteId}/drives/{driveId}/root/children";
+                while (!string.IsNullOrEmpty(url))
                 {
-                    foreach (var item in root["value"])
+                    var request = new RestRequest(
+                        // nextLink is an absolute URL; the client already holds the base address
+                        url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(url).PathAndQuery : url,
+                        Method.Get);
+
+                    request.AddHeader("Authorization", "Bearer " + token);
+
+                    var response = await client.ExecuteAsync(request);
+
+                    var root = JObject.Parse(response.Content);
+
+                    if (root["value"] != null)
                     {
-                        result.Add(new ItemDetails
+                        foreach (var item in root["value"])
                         {
-                            Id = item["id"]?.ToString(),
-                            Name = item["name"]?.ToString(),
-                            IsFolder = item["folder"] != null,
-                            Size = item["size"] != null ? (long)item["size"] : 0
-                        });
+                            result.Add(new ItemDetails
+                            {
+                                Id = item["id"]?.ToString(),
+                                Name = item["name"]?.ToString(),
+                                IsFolder = item["folder"] != null,
+                                Size = item["size"] != null ? (long)item["size"] : 0
+                            });
+                        }
                     }
+                    url = root["@odata.nextLink"]?.ToString();
                 }
             }
             catch (Exception ex)
@@ -843,51 +849,56 @@ namespace MOCommunicator
                     url = $"/v1.0/sites/{siteId}/drives/{driveId}/items/{folderId}/children";
                 }
 
-                var request = new RestRequest(url, Method.Get);
-                request.AddHeader("Authorization", "Bearer " + token);
+                while (!string.IsNullOrEmpty(url))
+                {
+                    // nextLink is an absolute URL; the client already holds the base address
+                    var request = new RestRequest(url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(url).PathAndQuery : url, Method.Get);
+                    request.AddHeader("Authorization", "Bearer " + token);
 
-                string error = "";
-                var response = RetryHelper.ExecuteWithRetry(() => { return client.Execute(request); }, ref error,logger);         
+                    string error = "";
+                    var response = RetryHelper.ExecuteWithRetry(() => { return client.Execute(request); }, ref error,logger);         
                 
-                if(response == null || !response.IsSuccessful)
-                {
+                    if(response == null || !response.IsSuccessful)
+                    {
                    
-                    return itemDetails;
-                }
-
-                var root = JObject.Parse(response.Content);
-
-                if (!string.IsNullOrEmpty(fileId))
-                {
-                    // Single item response
-                    if (root != null)
-                    {
-                        itemDetails.Add(new ItemDetails
-                        {
-                            Id = root["id"]?.ToString(),
-                            Name = root["name"]?.ToString(),
-                            IsFolder = root["folder"] != null,
-                            Size = root["file"] != null ? (long)(root["size"] ?? 0) : 0,
-                            LastdateTime = root["lastModifiedDateTime"] != null ? (DateTime)root["lastModifiedDateTime"] : null
-                        });
-                    }
-                }
-                else
-                {
-                    // Folder children response
-                    if (root["value"] == null)
                         return itemDetails;
+                    }
 
-                    foreach (var item in root["value"])
+                    var root = JObject.Parse(response.Content);
+                    url = root["@odata.nextLink"]?.ToString();
+
+                    if (!string.IsNullOrEmpty(fileId))
                     {
-                        itemDetails.Add(new ItemDetails
+                        // Single item response
+                        if (root != null)
                         {
-                            Id = item["id"]?.ToString(),
-                            Name = item["name"]?.ToString(),
-                            IsFolder = item["folder"] != null,
-                            Size = item["file"] != null ? (long)(item["size"] ?? 0) : 0,
-                            LastdateTime = item["lastModifiedDateTime"] != null ? (DateTime)item["lastModifiedDateTime"] : null
-                        });
+                            itemDetails.Add(new ItemDetails
+                            {
+                                Id = root["id"]?.ToString(),
+                                Name = root["name"]?.ToString(),
+                                IsFolder = root["folder"] != null,
+                                Size = root["file"] != null ? (long)(root["size"] ?? 0) : 0,
+                                LastdateTime = root["lastModifiedDateTime"] != null ? (DateTime)root["lastModifiedDateTime"] : null
+                            });
+                        }
+                    }
+                    else
+                    {
+                        // Folder children response
+                        if (root["value"] == null)
+                            return itemDetails;
+
+                        foreach (var item in root["value"])
+                        {
+                            itemDetails.Add(new ItemDetails
+                            {
+                                Id = item["id"]?.ToString(),
+                                Name = item["name"]?.ToString(),
+                                IsFolder = item["folder"] != null,
+                                Size = item["file"] != null ? (long)(item["size"] ?? 0) : 0,
+                                LastdateTime = item["lastModifiedDateTime"] != null ? (DateTime)item["lastModifiedDateTime"] : null
+                            });
+                        }
                     }
                 }
             }
@@ -1042,49 +1053,54 @@ namespace MOCommunicator
                     url = $"/v1.0/sites/{siteId}/drives/{driverId}/items/{folderId}/children";
                 }
 
-                var request = new RestRequest(url, Method.Get);
-                request.AddHeader("Authorization", "Bearer " + token);
-
-                string error = "";
-                var response = RetryHelper.ExecuteWithRetry(() => { return client.Execute(request); }, ref error, logger, null);
-
-                if (response == null || !response.IsSuccessful)
+                while (!string.IsNullOrEmpty(url))
                 {
-                    logger?.WriteLog($"[API Error] Failed to fetch items for folder {folderId} after retry. StatusCode: {response?.StatusCode}, Error: {error}", 1265, "GetSharePointItemsAsync");
-                    if (response?.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                    {
-                        logger?.WriteLog($"[API Error] Unauthorized (401): Token expired while fetching folder items.", 1269, "GetSharePointItemsAsync");
-                    }
-                    else if (response?.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
-                    {
-                        logger?.WriteLog($"[API Error] Throttled (429 Too Many Requests) from Microsoft Graph API.", 1273, "GetSharePointItemsAsync");
-                    }
-                    else if (response?.StatusCode == System.Net.HttpStatusCode.NotFound)
-                    {
-                        logger?.WriteLog($"[API Error] Folder ID not found (404): {folderId}", 1277, "GetSharePointItemsAsync");
-                    }
-                    return itemDetails;
-                }
+                    // nextLink is an absolute URL; the client already holds the base address
+                    var request = new RestRequest(url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(url).PathAndQuery : url, Method.Get);
+                    request.AddHeader("Authorization", "Bearer " + token);
 
-                var root = JObject.Parse(response.Content);
+                    string error = "";
+                    var response = RetryHelper.ExecuteWithRetry(() => { return client.Execute(request); }, ref error, logger, null);
 
-                // Folder children response
-                if (root["value"] == null)
-                {
-                    logger?.WriteLog($"[API Warning] Items JSON 'value' is null for folder ID: {folderId}", 1285, "GetSharePointItemsAsync");
-                    return itemDetails;
-                }
-
-                foreach (var item in root["value"])
-                {
-                    itemDetails.Add(new ItemDetails
+                    if (response == null || !response.IsSuccessful)
                     {
-                        Id = item["id"]?.ToString(),
-                        Name = item["name"]?.ToString(),
-                        IsFolder = item["folder"] != null,
-                        Size = item["file"] != null ? (long)(item["size"] ?? 0) : 0,
-                        LastdateTime = item["lastModifiedDateTime"] != null ? (DateTime)item["lastModifiedDateTime"] : null
-                    });
+                        logger?.WriteLog($"[API Error] Failed to fetch items for folder {folderId} after retry. StatusCode: {response?.StatusCode}, Error: {error}", 1265, "GetSharePointItemsAsync");
+                        if (response?.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                        {
+                            logger?.WriteLog($"[API Error] Unauthorized (401): Token expired while fetching folder items.", 1269, "GetSharePointItemsAsync");
+                        }
+                        else if (response?.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+                        {
+                            logger?.WriteLog($"[API Error] Throttled (429 Too Many Requests) from Microsoft Graph API.", 1273, "GetSharePointItemsAsync");
+                        }
+                        else if (response?.StatusCode == System.Net.HttpStatusCode.NotFound)
+                        {
+                            logger?.WriteLog($"[API Error] Folder ID not found (404): {folderId}", 1277, "GetSharePointItemsAsync");
+                        }
+                        return itemDetails;
+                    }
+
+                    var root = JObject.Parse(response.Content);
+                    url = root["@odata.nextLink"]?.ToString();
+
+                    // Folder children response
+                    if (root["value"] == null)
+                    {
+                        logger?.WriteLog($"[API Warning] Items JSON 'value' is null for folder ID: {folderId}", 1285, "GetSharePointItemsAsync");
+                        return itemDetails;
+                    }
+
+                    foreach (var item in root["value"])
+                    {
+                        itemDetails.Add(new ItemDetails
+                        {
+                            Id = item["id"]?.ToString(),
+                            Name = item["name"]?.ToString(),
+                            IsFolder = item["folder"] != null,
+                            Size = item["file"] != null ? (long)(item["size"] ?? 0) : 0,
+                            LastdateTime = item["lastModifiedDateTime"] != null ? (DateTime)item["lastModifiedDateTime"] : null
+                        });
+                    }
                 }
             }
             catch (Exception ex)

@@ -32,6 +32,8 @@ namespace Backend.Tests
             string specsId = root[0].Id;
             var specs = await m_objSites.GetSharePointItemsAsync(m_Token, "site-team", "drive-team-docs", specsId, (string)null);
             Assert.Equal(new[] { "api.txt", "deep" }, specs.Select(i => i.Name));
+            Assert.Equal(201, (await m_objSites.GetSharePointItemsAsync(m_Token, "site-team", "drive-team-docs", specs[1].Id, (string)null)).Count);
+            Assert.Equal(201, (await m_objSites.GetSharePointItemsAsync(m_Token, "site-team", "drive-team-docs", specs[1].Id, Graph.Logger("sites"))).Count);
             var api = (await m_objSites.GetSharePointItemsAsync(m_Token, "site-team", "drive-team-docs", specsId, specs[0].Id)).Single();
             Assert.Equal(11, api.Size);
             Assert.Equal(new[] { "drive-team-docs", "drive-team-other" }, (await m_objSites.GetSharePointItemsAsync(m_Token, "site-team/drives")).Select(d => d.Id));
