@@ -44,13 +44,7 @@ namespace MOCommunicator
                 string siteSearch = "/v1.0/sites?search=*&$top=300";
                 while (!string.IsNullOrEmpty(siteSearch) )
                 {
-                    string requestPath = siteSearch;
-                    // nextLink is an absolute URL; the client already holds the base address
-                    if (siteSearch.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                    {
-                        requestPath = new Uri(siteSearch).PathAndQuery;
-                    }
-                    var request = new RestRequest(requestPath, Method.Get);
+                    var request = new RestRequest(RequestPath(siteSearch), Method.Get);
                     request.AddHeader("Authorization", $"Bearer {token}");
                     request.AddHeader("Accept", "application/json");
 
@@ -223,8 +217,7 @@ namespace MOCommunicator
                 while (!string.IsNullOrEmpty(url))
                 {
                     var request = new RestRequest(
-                        // nextLink is an absolute URL; the client already holds the base address
-                        url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(url).PathAndQuery : url,
+                        RequestPath(url),
                         Method.Get);
 
                     request.AddHeader("Authorization", "Bearer " + token);
@@ -332,9 +325,8 @@ namespace MOCommunicator
             string nextLink = $"/v1.0/drives/{driveId}/items/{folderId}/children";
             while (!string.IsNullOrEmpty(nextLink))
             {
-                // nextLink is an absolute URL; the client already holds the base address
                 var request = new RestRequest(
-                    nextLink.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(nextLink).PathAndQuery : nextLink,
+                    RequestPath(nextLink),
                     Method.Get);
 
                 request.AddHeader("Authorization", "Bearer " + token);
@@ -395,6 +387,12 @@ namespace MOCommunicator
             }
         }
 
+        // nextLink is an absolute URL; the client already holds the base address
+        private static string RequestPath(string url)
+        {
+            return url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(url).PathAndQuery : url;
+        }
+
         private static string ToLocalName(string name)
         {
             string local = string.Join("_", name.Split(Path.GetInvalidFileNameChars()));
@@ -427,12 +425,6 @@ namespace MOCommunicator
 
             var list = JObject.Parse(response.Content);
 
-            if (!response.IsSuccessful || string.IsNullOrEmpty(response.Content))
-            {
-                Console.WriteLine("erorr is scomr ");
-
-
-            }
             if (list["value"] == null)
                 return pagelist;
 
@@ -851,8 +843,7 @@ namespace MOCommunicator
 
                 while (!string.IsNullOrEmpty(url))
                 {
-                    // nextLink is an absolute URL; the client already holds the base address
-                    var request = new RestRequest(url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(url).PathAndQuery : url, Method.Get);
+                    var request = new RestRequest(RequestPath(url), Method.Get);
                     request.AddHeader("Authorization", "Bearer " + token);
 
                     string error = "";
@@ -1055,8 +1046,7 @@ namespace MOCommunicator
 
                 while (!string.IsNullOrEmpty(url))
                 {
-                    // nextLink is an absolute URL; the client already holds the base address
-                    var request = new RestRequest(url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(url).PathAndQuery : url, Method.Get);
+                    var request = new RestRequest(RequestPath(url), Method.Get);
                     request.AddHeader("Authorization", "Bearer " + token);
 
                     string error = "";
