@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Aspose.Email.Mail;
-using Aspose.Email.PopEmail;
 using CommonAPI;
 using LocalOprations;
 using Newtonsoft.Json;

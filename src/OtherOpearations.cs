@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Aspose.Email.Mail;
-using Aspose.Email.PopEmail;
 using CommonAPI;
 using LocalOprations;
 using Newtonsoft.Json;

@@ -1,6 +1,4 @@
-using Aspose.Email.Live.Demos.UI.Models;
 using CommonAPI;
-using Aspose.Email.Mime;
 using LocalOprations;
 using RestSharp;
 using System;
@@ -16,11 +14,6 @@ using ThreadTask = System.Threading.Tasks.Task;
 using static MOCommunicator.SitesOperations;
 namespace MOCommunicator
 {
-    public class Class1
-    {
-        
-    }
-
     public static class ConnectivityGuard
     {
     public static LocalOprations.XmlUserMappingService objMappingService = new LocalOprations.XmlUserMappingService();

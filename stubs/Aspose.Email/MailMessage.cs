@@ -15,9 +15,3 @@ namespace Aspose.Email
         }
     }
 }
-
-// Namespaces that the project imports and uses nothing of.
-namespace Aspose.Email.Mime { internal class Unused { } }
-namespace Aspose.Email.Mail { internal class Unused { } }
-namespace Aspose.Email.PopEmail { internal class Unused { } }
-namespace Aspose.Email.Live.Demos.UI.Models { internal class Unused { } }
