@@ -53,7 +53,7 @@ public partial class OneDriveEnurum
         {
             return;
         }
-        string desitnationPath = objJob.DestinationPath;
+        string destinationPath = objJob.DestinationPath;
 
         for (int i = 0; i < objJob.OneDriveUsersList.Count; i++)
         {
@@ -72,7 +72,7 @@ public partial class OneDriveEnurum
                     User mapping = new User
                     {
                         UserId = user.Id,
-                        destination = desitnationPath,
+                        destination = destinationPath,
                     };
 
                     await UserDrive(mapping,objLogger);
@@ -85,11 +85,11 @@ public partial class OneDriveEnurum
         }
     }
 
-    public async Task UserDrive(CommonAPI.User UserID, LogGenerator logger)
+    public async Task UserDrive(CommonAPI.User user, LogGenerator logger)
     {
         try
         {
-            string userId = UserID.UserId;
+            string userId = user.UserId;
 
 
             logger = new LogGenerator(userId, string.Empty);
@@ -104,7 +104,7 @@ public partial class OneDriveEnurum
                 return;
             }
 
-            string localPath = Path.Combine(UserID.destination, userId, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+            string localPath = Path.Combine(user.destination, userId, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 
             var drive = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler);
             var items = drive.GetItems("", userId, ref error);
@@ -139,8 +139,8 @@ public partial class OneDriveEnurum
                         logger.WriteLog($" Folder: {item.Name}", "ProcessDriveItems");
 
                         var error = "";
-                        OneDriveOperations drive2 = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler);
-                        var childItems = drive2.GetItems(item.Id, user, ref error);
+                        OneDriveOperations drive = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler);
+                        var childItems = drive.GetItems(item.Id, user, ref error);
                         if (!string.IsNullOrEmpty(error))
                         {
                             logger.WriteLog($"[child API Error]{error}", "ProcessDriveItems");
@@ -189,12 +189,12 @@ public partial class OneDriveEnurum
             // Asynchronous disk I/O
             using (var fs = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, useAsync: true))
             {
-                var GetObj = new OneDriveOperations(m_objTokenHandler, m_objLogger, m_CExeHandler);
+                var drive = new OneDriveOperations(m_objTokenHandler, m_objLogger, m_CExeHandler);
                 while (start < fileSize)
                 {
                     long end = Math.Min(start + chunkSize - 1, fileSize - 1);
 
-                    byte[] data = GetObj.GetBytesFromFile(userId, fileId, fileSize, start, end, ref error);
+                    byte[] data = drive.GetBytesFromFile(userId, fileId, fileSize, start, end, ref error);
 
                     if (data == null || data.Length == 0)
                     {

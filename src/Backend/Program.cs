@@ -34,32 +34,31 @@ namespace Backend
             // Job identifier provided by caller process
             string jobId = args[0];
             var credentialstorage = new XmlJobCredentialStorageService();
-            XmlUserMappingService mapping = new XmlUserMappingService();
             var objCred = credentialstorage.GetCredentials(jobId);
             XmlUserMappingService mappingService = new XmlUserMappingService();
-            var mailMapping = mapping.Read(jobId);
+            var userMapping = mappingService.Read(jobId);
             // The user restarted , system shutdown or Internal error
             List<Items> sites = new List<Items>();
             List<Items> onedrive = new List<Items>();
             List<Items> mail = new List<Items>();
 
-            for (int i = 0; i < mailMapping.Count; i++)
+            for (int i = 0; i < userMapping.Count; i++)
              {
                 try
                 {
-                    if (mailMapping[i].Type == TypeEnum.Mail.ToString())
+                    if (userMapping[i].Type == TypeEnum.Mail.ToString())
                     {
-                        mail.Add(mailMapping[i]);
+                        mail.Add(userMapping[i]);
                         continue; 
                     }
-                    else if (mailMapping[i].Type == TypeEnum.Drive.ToString())
+                    else if (userMapping[i].Type == TypeEnum.Drive.ToString())
                     {
-                        onedrive.Add(mailMapping[i]);
+                        onedrive.Add(userMapping[i]);
                         continue;
                     }
-                    else if (mailMapping[i].Type == TypeEnum.Sites.ToString())
+                    else if (userMapping[i].Type == TypeEnum.Sites.ToString())
                     {
-                        sites.Add(mailMapping[i]);
+                        sites.Add(userMapping[i]);
                         continue;
                     }
                 }

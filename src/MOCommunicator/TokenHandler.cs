@@ -11,7 +11,7 @@ namespace MOCommunicator
     {
         private LogGenerator m_objLogger;
         private string m_StrTenantID = "";
-        private string m_StrÇlientID = "";
+        private string m_StrClientID = "";
         private string m_StrSecretID = "";
         DateTime TokenRenewalDateTime = DateTime.Now;
         private string m_Token = "";
@@ -22,7 +22,7 @@ namespace MOCommunicator
         public TokkenHandler(string TenantId, string ClientID, string Secret, LogGenerator logger = null)
         {
             m_StrTenantID = TenantId;
-            m_StrÇlientID = ClientID;
+            m_StrClientID = ClientID;
             m_StrSecretID = Secret;
             m_objLogger = logger;
         }
@@ -66,7 +66,7 @@ namespace MOCommunicator
                 RestRequest request = new RestRequest("", Method.Post);
 
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
-                request.AddParameter("client_id", m_StrÇlientID, ParameterType.GetOrPost);
+                request.AddParameter("client_id", m_StrClientID, ParameterType.GetOrPost);
                 request.AddParameter("client_secret", m_StrSecretID, ParameterType.GetOrPost);
                 request.AddParameter("scope", "https://outlook.office365.com/.default", ParameterType.GetOrPost);
                 request.AddParameter("grant_type", "client_credentials", ParameterType.GetOrPost);
@@ -126,19 +126,18 @@ namespace MOCommunicator
                     return m_Token;
 
                 m_objLogger?.WriteLog("Requesting new token from Azure AD...", 180, "GetToken");
-                string url = "https://graph.microsoft.com/.default";
                 
 
-                var options = new RestClient($"https://login.microsoftonline.com/{m_StrTenantID}/oauth2/v2.0/token");
+                var client = new RestClient($"https://login.microsoftonline.com/{m_StrTenantID}/oauth2/v2.0/token");
                 var request = new RestRequest("", Method.Post);
 
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
                 request.AddParameter("grant_type", "client_credentials", ParameterType.GetOrPost);
-                request.AddParameter("client_id", m_StrÇlientID, ParameterType.GetOrPost);
+                request.AddParameter("client_id", m_StrClientID, ParameterType.GetOrPost);
                 request.AddParameter("client_secret", m_StrSecretID, ParameterType.GetOrPost);
-                request.AddParameter("scope", url, ParameterType.GetOrPost);
+                request.AddParameter("scope", "https://graph.microsoft.com/.default", ParameterType.GetOrPost);
 
-                RestResponse response = options.Execute(request);
+                RestResponse response = client.Execute(request);
 
                 if (response.IsSuccessful == true)
                 {

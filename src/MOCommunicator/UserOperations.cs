@@ -101,7 +101,7 @@ namespace MOCommunicator
 
             try
             {
-                RestClient client = new RestClient("https://graph.microsoft.com/v1.0");
+                RestClient client = new RestClient(_baseUrl);
 
                 string nextLink = "/users";
 
@@ -154,7 +154,7 @@ namespace MOCommunicator
                     var nextLinkToken = jObj["@odata.nextLink"]?.ToString();
                     if (!string.IsNullOrEmpty(nextLinkToken))
                     {
-                        nextLink = nextLinkToken.Replace("https://graph.microsoft.com/v1.0", "");
+                        nextLink = nextLinkToken.Replace(_baseUrl, "");
                     }
                     else
                     {

@@ -23,7 +23,7 @@ namespace MOCommunicator
             m_objLogger = objLogger;
             m_CExeHandler = cExecutionHandler;
         }
-        public List<FolderInfo> getCalenderFolder(string userId, LogGenerator? loger, ref string error)
+        public List<FolderInfo> getCalenderFolder(string userId, LogGenerator? logger, ref string error)
         {
             var folders = new List<FolderInfo>();
 
@@ -33,7 +33,7 @@ namespace MOCommunicator
                 var token = m_objTokenHandler.GetToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
-                    loger?.WriteLog("getCalenderFolder: Access token is null. Error: " + error, "getCalenderFolder");
+                    logger?.WriteLog("getCalenderFolder: Access token is null. Error: " + error, "getCalenderFolder");
                     return folders;
                 }
 
@@ -49,7 +49,7 @@ namespace MOCommunicator
                 var response = client.Execute(request);
                 if (!response.IsSuccessful)
                 {
-                    loger?.WriteLog($"getCalenderFolder failed: {response.StatusCode} {response.Content}", "getCalenderFolder");
+                    logger?.WriteLog($"getCalenderFolder failed: {response.StatusCode} {response.Content}", "getCalenderFolder");
                     error = $"Graph API call failed: {response.StatusCode}";
                     return folders;
                 }
@@ -74,7 +74,7 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 error = ex.Message;
-                loger?.WriteLog($"getCalenderFolder Exception: {ex}", "getCalenderFolder");
+                logger?.WriteLog($"getCalenderFolder Exception: {ex}", "getCalenderFolder");
                 return folders;
             }
 
@@ -82,7 +82,7 @@ namespace MOCommunicator
         }
 
 
-        public List<FolderInfo> getSubFolders(string userId, string folderId, LogGenerator? loger, ref string error)
+        public List<FolderInfo> getSubFolders(string userId, string folderId, LogGenerator? logger, ref string error)
         {
             var folders = new List<FolderInfo>();
 
@@ -92,7 +92,7 @@ namespace MOCommunicator
                 var token = m_objTokenHandler.GetToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
-                    loger?.WriteLog("getSubFolders: Access token is null. Error: " + error, "getSubFolders");
+                    logger?.WriteLog("getSubFolders: Access token is null. Error: " + error, "getSubFolders");
                     return folders;
                 }
 
@@ -108,7 +108,7 @@ namespace MOCommunicator
                 var response = client.Execute(request);
                 if (!response.IsSuccessful)
                 {
-                    loger?.WriteLog($"getSubFolders failed: {response.StatusCode} {response.Content}", "getSubFolders");
+                    logger?.WriteLog($"getSubFolders failed: {response.StatusCode} {response.Content}", "getSubFolders");
                     error = $"Graph API call failed: {response.StatusCode}";
                     return folders;
                 }
@@ -131,7 +131,7 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 error = ex.Message;
-                loger?.WriteLog($"getSubFolders Exception: {ex}", "getSubFolders");
+                logger?.WriteLog($"getSubFolders Exception: {ex}", "getSubFolders");
                 return folders;
             }
 
