@@ -93,7 +93,7 @@ namespace MOCommunicator
                                         groupRequest.AddHeader("Authorization", $"Bearer {token}");
                                         groupRequest.AddHeader("Accept", "application/json");
 
-                                        string errorr = "";
+                                        string groupError = "";
                                         RestResponse groupRes = client.Execute(groupRequest);
                                         if (groupRes != null && groupRes.IsSuccessful && !string.IsNullOrEmpty(groupRes.Content))
                                         {
@@ -113,7 +113,7 @@ namespace MOCommunicator
                                             {
                                                 logger.WriteLog(
                                                     $"Group lookup failed for site '{displayName}'. " +
-                                                    $"Status: {groupRes?.StatusCode}, Error: {errorr}",
+                                                    $"Status: {groupRes?.StatusCode}, Error: {groupError}",
                                                     140, "GetSites");
                                             }
                                         }
@@ -154,8 +154,6 @@ namespace MOCommunicator
             }
             return siteDetails;
         }
-
-        #region "new"
 
         public List<MOCommunicator.SiteInfo> GetSubSites(string token, string siteid, ref string error, LogGenerator logger)
         {
@@ -204,7 +202,6 @@ namespace MOCommunicator
 
             return Subsites;
         }
-        #endregion
         public async Task<List<ItemDetails>> GetDriveRootFolderAsync(string token, string siteId, string driveId)
         {
             List<ItemDetails> result = new List<ItemDetails>();
@@ -259,9 +256,9 @@ namespace MOCommunicator
             resultList.Add("SiteId: " + siteid);
             string sitename = siteName + "_backup";
             string date = DateTime.Now.ToString("yyyyMMdd");
-            string csvString = sitename + "_" + date ;
+            string folderName = sitename + "_" + date ;
 
-            string path = "C:\\new\\" + csvString;
+            string path = "C:\\new\\" + folderName;
             // get Drive ID
             var driveRequest = new RestRequest(
                 $"/v1.0/sites/{siteid}/drives",
@@ -510,7 +507,7 @@ namespace MOCommunicator
             File.WriteAllBytes(fullpath, response.RawBytes);
         }
 
-        public async Task DownloadLargeFileInChunks(string token, string driveId, string fileId, string savePath, long fileSize, FileProgressStatus fi, string m_jobId, LogGenerator logger)
+        public async Task DownloadLargeFileInChunks(string token, string driveId, string fileId, string savePath, long fileSize, FileProgressStatus fi, string jobId, LogGenerator logger)
         {
             try
             {
@@ -524,8 +521,6 @@ namespace MOCommunicator
                 TokkenHandler srcToken = new TokkenHandler(_TenantId, _clientId, _ClientSecret,null);
                 token = srcToken.GetToken(ref error);
 
-                RetryHelper retryHelper = new RetryHelper();
-
                 string folder = Path.GetDirectoryName(savePath);
                 if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
                     Directory.CreateDirectory(folder);
@@ -536,11 +531,11 @@ namespace MOCommunicator
                     {
                         try
                         {
-                            var task = new LocalOprations.XmlExecutionStatusService();
-                            m_objExecutionHandler = new LocalOprations.CExecutionHandlerForBackend(task, m_jobId);
+                            var statusService = new LocalOprations.XmlExecutionStatusService();
+                            m_objExecutionHandler = new LocalOprations.CExecutionHandlerForBackend(statusService, jobId);
                             if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.User_Stop)
                             {
-                                objMappingService.UpdateStatus(m_jobId, fileId, TypeEnum.Files, StatusEnum.Stopped, "stopped by user");
+                                objMappingService.UpdateStatus(jobId, fileId, TypeEnum.Files, StatusEnum.Stopped, "stopped by user");
                                 return;
                             }
                             token = srcToken.GetToken(ref error);
@@ -560,11 +555,11 @@ namespace MOCommunicator
                         {
                             try
                             {
-                                var task = new LocalOprations.XmlExecutionStatusService();
-                                m_objExecutionHandler = new LocalOprations.CExecutionHandlerForBackend(task, m_jobId);
+                                var statusService = new LocalOprations.XmlExecutionStatusService();
+                                m_objExecutionHandler = new LocalOprations.CExecutionHandlerForBackend(statusService, jobId);
                                 if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.User_Stop)
                                 {
-                                    objMappingService.UpdateStatus(m_jobId, fileId, TypeEnum.Files, StatusEnum.Stopped, "stopped by user");
+                                    objMappingService.UpdateStatus(jobId, fileId, TypeEnum.Files, StatusEnum.Stopped, "stopped by user");
                                     return;
                                 }
                                
@@ -651,10 +646,9 @@ namespace MOCommunicator
             try
             {
                 string error1 = "";
-                logger ??= new LogGenerator("migration", "wqw");
+                logger ??= new LogGenerator("SitesOperations", string.Empty);
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
-                    RestResponse response = new RestResponse();
                     var client = new RestClient("https://graph.microsoft.com/v1.0");
                     var request = new RestRequest($"drives/{driveId}/items/{fileId}/content", Method.Get);
                     request.AddHeader("Authorization", "Bearer " + acctoken);
@@ -789,7 +783,7 @@ namespace MOCommunicator
             var client = new RestClient("https://graph.microsoft.com");
             try
             {
-                 logger ??= new LogGenerator("d","2323");
+                 logger ??= new LogGenerator("SitesOperations", string.Empty);
                string error1 = "";
                 // get Drive ID
                 var driveRequest = new RestRequest(
@@ -904,7 +898,7 @@ namespace MOCommunicator
         {
             List<ItemDetails> itemDetails = new List<ItemDetails>();
             var client = new RestClient("https://graph.microsoft.com");
-            logger ??= new LogGenerator("d", "2323");
+            logger ??= new LogGenerator("SitesOperations", string.Empty);
             try
             {
                 string error1 = "";
@@ -988,7 +982,7 @@ namespace MOCommunicator
             var client = new RestClient("https://graph.microsoft.com");
             try
             {
-                logger ??= new LogGenerator("dd", "2w312");
+                logger ??= new LogGenerator("SitesOperations", string.Empty);
                 string error1 = "";
                 // get Drive ID
                 var driveRequest = new RestRequest(
@@ -1167,7 +1161,7 @@ namespace MOCommunicator
                 logger?.WriteLog($"GetDrivesAsync failed for site '{siteUrl}': {ex.Message}", 1616, "GetDrivesAsync");
                 throw;
             }
-            return await Task.FromResult(driveList);
+            return driveList;
         }
     }
 }
