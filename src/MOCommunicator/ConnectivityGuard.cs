@@ -62,14 +62,14 @@ namespace MOCommunicator
 
         private static bool IsInternetAvailable(LogGenerator logger)
         {
-            // 1️⃣ Fast OS check
+            // Fast OS check
             if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
             {
                 logger.WriteLog("network Interface not availble ", "IsInternetAvailable");
                 return false;
             }
 
-            // 2️⃣ Real internet check (preferred for cloud backend)
+            // Real internet check (preferred for cloud backend)
             try
             {
                 var response = _httpClient

@@ -50,19 +50,19 @@ namespace MOCommunicator
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing folder page {pageCount}. URL={url}");
 
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var lamdaToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var lambdaToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lamdaError);
-                            return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
+                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lambdaError);
+                            return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lambdaError };
                         }
 
                         var client = new RestClient(url);
                         var request = new RestRequest();
-                        request.AddHeader("Authorization", "Bearer " + lamdaToken);
+                        request.AddHeader("Authorization", "Bearer " + lambdaToken);
                         return client.ExecuteGet(request);
                     }, ref error, m_objLogger, m_CExeHandler);
 
@@ -138,19 +138,19 @@ namespace MOCommunicator
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing contact page {pageCount}. URL={url}");
 
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var lamdaToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var lambdaToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lamdaError);
-                            return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
+                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lambdaError);
+                            return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lambdaError };
                         }
 
                         var client = new RestClient(url);
                         var request = new RestRequest();
-                        request.AddHeader("Authorization", "Bearer " + lamdaToken);
+                        request.AddHeader("Authorization", "Bearer " + lambdaToken);
                         return client.ExecuteGet(request);
                     },ref error, m_objLogger, m_CExeHandler );
 
@@ -170,7 +170,7 @@ namespace MOCommunicator
                         {
                             try
                             {
-                                allContacts.Add((result.Value[i]));
+                                allContacts.Add(result.Value[i]);
                             }
                             catch (Exception)
                             {                             
@@ -227,19 +227,19 @@ namespace MOCommunicator
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing contact page {pageCount}. URL={url}");
 
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var lamdaToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var lambdaToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lamdaError);
-                            return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
+                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lambdaError);
+                            return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lambdaError };
                         }
 
                         var client = new RestClient(url);
                         var request = new RestRequest();
-                        request.AddHeader("Authorization", "Bearer " + lamdaToken);
+                        request.AddHeader("Authorization", "Bearer " + lambdaToken);
                         return client.ExecuteGet(request);
                     }, ref error, m_objLogger, m_CExeHandler);
 
@@ -299,7 +299,7 @@ namespace MOCommunicator
                     return;
                 }
 
-                // 🔥 Graph API payload must not include read-only or conflicting fields on create
+                // Graph API payload must not include read-only or conflicting fields on create
                 contact.Id = null;
                 if (contact.createdDateTime != null)
                     contact.createdDateTime = null;
@@ -345,8 +345,7 @@ namespace MOCommunicator
                 // Initialize base client (base URL only)
                 var client = new RestClient(BaseUrl);
 
-                #region V! OPTIMIZED
-                // 🔥 SERIALIZE THE C# MODEL
+                // Serialize the C# model
                 var jsonOptions = new JsonSerializerOptions
                 {
                     WriteIndented = true,
@@ -361,17 +360,17 @@ namespace MOCommunicator
                               ? $"/users/{userId}/contacts"
                               : $"/users/{userId}/contactFolders/{folderId}/contacts";
 
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
 
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     // 1. Get the token
-                    string currentToken = m_objTokenHandler.GetToken(ref lamdaError);
+                    string currentToken = m_objTokenHandler.GetToken(ref lambdaError);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={userId}, Error={lamdaError}");
-                        return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
+                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={userId}, Error={lambdaError}");
+                        return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lambdaError };
                     }
 
                     // 2. Build the request
@@ -392,7 +391,6 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog($"[ERROR] UploadMapiContact API failed. userId={userId}, Status={response.StatusCode}, Error={response.Content}");
                     return;
                 }
-                #endregion
 
                 m_objLogger?.WriteLog($"[INFO] Contact uploaded successfully. Parsing response.");
 
@@ -516,16 +514,16 @@ namespace MOCommunicator
                 var body = new { displayName };
                 request.AddJsonBody(body);
 
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
-                    string lamdaToken = m_objTokenHandler.GetToken(ref lamdaError);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    string lambdaToken = m_objTokenHandler.GetToken(ref lambdaError);
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={userId}, Error={lamdaError}");
-                        return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
+                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={userId}, Error={lambdaError}");
+                        return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lambdaError };
                     }
-                    request.AddOrUpdateHeader("Authorization", $"Bearer {lamdaToken}");
+                    request.AddOrUpdateHeader("Authorization", $"Bearer {lambdaToken}");
                     m_objLogger?.WriteLog($"[INFO] Sending request to Graph API for folder creation.");
                     return client.Execute(request);
                 }, ref errorMessage, m_objLogger, m_CExeHandler);

@@ -273,7 +273,7 @@ namespace MOCommunicator
                             {
                                 foreach (var item in result.value)
                                 {
-                                    // ⭐ SAFE null-handling for startDateTime
+                                    // Null-safe handling for startDateTime
                                     DateTime? dt = null;
                                     if (item.startDateTime != null)
                                     {

@@ -50,7 +50,7 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                
-                error = $"{ex.ToString()}";
+                error = ex.ToString();
                 return null;
             }
         }
@@ -181,26 +181,26 @@ namespace MOCommunicator
                     string url = $"https://graph.microsoft.com/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
 
                     var client = new RestClient(url);
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     
 
                     var request = new RestRequest("", Method.Post);
 
-                    string token = m_objTokenHandler.GetToken(ref lamdaError);
+                    string token = m_objTokenHandler.GetToken(ref lambdaError);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
                         m_objLogger?.WriteLog(
-                            $"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}",
+                            $"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}",
                             191,
                             "CreateMail");
 
                         return new RestResponse
                         {
                             StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                            Content = lamdaError
+                            Content = lambdaError
                         };
                     }
 
@@ -217,11 +217,11 @@ namespace MOCommunicator
 
                 }, ref Error, m_objLogger, m_CExeHandler);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                 {
-                    Error = lamdaError;
+                    Error = lambdaError;
                     m_objLogger?.WriteLog(
-                        $"[ERROR] Token error after retry. userId={UserId}, Error={lamdaError}",
+                        $"[ERROR] Token error after retry. userId={UserId}, Error={lambdaError}",
                         214,
                         "CreateMail");
 
@@ -366,16 +366,16 @@ namespace MOCommunicator
                     $"https://graph.microsoft.com/v1.0/users/{UserId}/messages/{MessageId}/$value";
 
                 var client = new RestClient(endpoint);
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
 
-                    string token = m_objTokenHandler.GetToken(ref lamdaError);
+                    string token = m_objTokenHandler.GetToken(ref lambdaError);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
                         m_objLogger?.WriteLog(
-                            $"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}",
+                            $"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}",
                             357,
                             "GetMimeContent");
 
@@ -383,7 +383,7 @@ namespace MOCommunicator
                         return new RestResponse
                         {
                             StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                            Content = lamdaError
+                            Content = lambdaError
                         };
                     }
 
@@ -400,11 +400,11 @@ namespace MOCommunicator
 
                 }, ref error, m_objLogger, m_CExeHandler);
 
-                if (!string.IsNullOrEmpty(lamdaError))
+                if (!string.IsNullOrEmpty(lambdaError))
                 {
-                    error = lamdaError;
+                    error = lambdaError;
                     m_objLogger?.WriteLog(
-                        $"[ERROR] Token error after retry. userId={UserId}, Error={lamdaError}",
+                        $"[ERROR] Token error after retry. userId={UserId}, Error={lambdaError}",
                         378,
                         "GetMimeContent");
 
@@ -626,22 +626,22 @@ namespace MOCommunicator
                         $"[DEBUG] Processing mail folder page {pageCount}. URL={url}",
                         568,
                         "GetMailFolders");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        string token = m_objTokenHandler.GetToken(ref lamdaError);
+                        string token = m_objTokenHandler.GetToken(ref lambdaError);
 
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
                             m_objLogger?.WriteLog(
-                                $"[ERROR] Token error. userId={userId}, Error={lamdaError}",
+                                $"[ERROR] Token error. userId={userId}, Error={lambdaError}",
                                 578,
                                 "GetMailFolders");
 
                             return new RestResponse
                             {
                                 StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -654,10 +654,10 @@ namespace MOCommunicator
 
                     }, ref error, m_objLogger, m_CExeHandler);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={userId}, Error={lamdaError}", 597, "GetMailFolders");
+                        error = lambdaError;
+                        m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={userId}, Error={lambdaError}", 597, "GetMailFolders");
 
                     }
 
@@ -756,22 +756,22 @@ namespace MOCommunicator
                         660,
                         "GetMessages");
                     var client = new RestClient("https://graph.microsoft.com/v1.0");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                         string token = m_objTokenHandler.GetToken(ref lamdaError);
+                         string token = m_objTokenHandler.GetToken(ref lambdaError);
 
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
                             m_objLogger?.WriteLog(
-                                $"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}",
+                                $"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}",
                                 671,
                                 "GetMessages");
 
                             return new RestResponse
                             {
                                 StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -791,11 +791,11 @@ namespace MOCommunicator
                         return client.Execute(request);
                     }, ref error, m_objLogger, m_CExeHandler);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
+                        error = lambdaError;
                         m_objLogger?.WriteLog(
-                            $"[ERROR] Token error after retry. userId={UserId}, Error={lamdaError}",
+                            $"[ERROR] Token error after retry. userId={UserId}, Error={lambdaError}",
                             692,
                             "GetMessages");
 
@@ -928,22 +928,22 @@ namespace MOCommunicator
                         "GetMessages");
 
                     var client = new RestClient("https://graph.microsoft.com/v1.0");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        string token = m_objTokenHandler.GetToken(ref lamdaError);
+                        string token = m_objTokenHandler.GetToken(ref lambdaError);
 
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
                             m_objLogger?.WriteLog(
-                                $"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}",
+                                $"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}",
                                 801,
                                 "GetMessages");
 
                             return new RestResponse
                             {
                                 StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -964,11 +964,11 @@ namespace MOCommunicator
 
                     }, ref error, m_objLogger, m_CExeHandler);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
+                        error = lambdaError;
                         m_objLogger?.WriteLog(
-                            $"[ERROR] Token error after retry. userId={UserId}, Error={lamdaError}",
+                            $"[ERROR] Token error after retry. userId={UserId}, Error={lambdaError}",
                             822,
                             "GetMessages");
 
@@ -1095,20 +1095,20 @@ namespace MOCommunicator
                         $"[DEBUG] Processing mail page {pageCount}. URL={nextUrl}",
                         922,
                         "GetMailItemList");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
 
-                        string token = m_objTokenHandler.GetToken(ref lamdaError);
+                        string token = m_objTokenHandler.GetToken(ref lambdaError);
 
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={userId}, Error={lamdaError}", 932, "GetMailItemList");
+                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={userId}, Error={lambdaError}", 932, "GetMailItemList");
 
                             return new RestResponse
                             {
                                 StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -1124,11 +1124,11 @@ namespace MOCommunicator
 
                     }, ref error, m_objLogger, m_CExeHandler);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
+                        error = lambdaError;
                         m_objLogger?.WriteLog(
-                            $"[ERROR] Token error after retry. userId={userId}, Error={lamdaError}",
+                            $"[ERROR] Token error after retry. userId={userId}, Error={lambdaError}",
                             954,
                             "GetMailItemList");
 

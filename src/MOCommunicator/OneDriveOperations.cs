@@ -20,16 +20,16 @@ namespace MOCommunicator
         private LogGenerator m_objLogger;
         private CExecutionHandlerForBackend m_CExeHandler;
        
-        public OneDriveOperations(TokkenHandler objTokenHandler, LogGenerator objLogger,CExecutionHandlerForBackend exutionHandler)
+        public OneDriveOperations(TokkenHandler objTokenHandler, LogGenerator objLogger,CExecutionHandlerForBackend executionHandler)
         {
             m_objTokenHandler = objTokenHandler;
             m_objLogger = objLogger;
-            m_CExeHandler = exutionHandler;
+            m_CExeHandler = executionHandler;
         }
 
         public string UploadFileWithoutChunk(string ParentFolderId, string UserId, string FileName, byte[] fileContent, ref string Error)
         {
-            string FolderId = null;
+            string FileId = null;
             try
             {
                 string url = "";
@@ -72,8 +72,8 @@ namespace MOCommunicator
                         {
                             m_objLogger.WriteLog("File uploaded successfully: " + FileName);
                             var jsonObj = JsonConvert.DeserializeObject<dynamic>(response.Content);
-                            FolderId = jsonObj.id;
-                            m_objLogger.WriteLog("Uploaded File ID: " + FolderId);
+                            FileId = jsonObj.id;
+                            m_objLogger.WriteLog("Uploaded File ID: " + FileId);
                             break;
                         }
                         else
@@ -127,7 +127,7 @@ namespace MOCommunicator
             {
                 m_objLogger.WriteLog("Upload exception for " + FileName + ": " + ex.Message);
             }
-            return FolderId;
+            return FileId;
         }
       
 
@@ -446,19 +446,19 @@ namespace MOCommunicator
 
         public byte[] GetBytesFromFile(string UserId, string fileId, long fileSize, long startOffset, long endOffset, ref string Error)
         {
-            string lamdaError;
+            string lambdaError;
             byte[] contentArray = null;
             try
             {
-                 lamdaError = "";
+                 lambdaError = "";
                 var response = RetryHelper.ExecuteWithRetry(() =>
                  {
                      var localClient = new RestClient("https://graph.microsoft.com/v1.0");
-                     string token = m_objTokenHandler.GetToken(ref lamdaError);
-                     if (!string.IsNullOrEmpty(lamdaError))
+                     string token = m_objTokenHandler.GetToken(ref lambdaError);
+                     if (!string.IsNullOrEmpty(lambdaError))
                      {
                          m_objLogger.WriteLog(" Error not able to get access token");
-                         return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
+                         return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lambdaError };
                      }
                      var request = new RestRequest($"users/{UserId}/drive/items/{fileId}/content", Method.Get);
                      request.AddHeader("Authorization", "Bearer " + token);
@@ -508,14 +508,14 @@ namespace MOCommunicator
                     try
                     {
                        
-                            var lamdaError = "";
+                            var lambdaError = "";
                             var response = RetryHelper.ExecuteWithRetry(() =>
                             {
-                                string token = m_objTokenHandler.GetToken(ref lamdaError);
-                                if (!string.IsNullOrEmpty(lamdaError))
+                                string token = m_objTokenHandler.GetToken(ref lambdaError);
+                                if (!string.IsNullOrEmpty(lambdaError))
                                 {
                                     m_objLogger.WriteLog(" Error not able to get access token");
-                                    return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
+                                    return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lambdaError };
                                 }
                                 var request = new RestRequest(url, Method.Get);
                                 request.AddHeader("Authorization", "Bearer " + token);
@@ -620,14 +620,14 @@ namespace MOCommunicator
                 {
                     try
                     {
-                        var lamdaError = "";
+                        var lambdaError = "";
                         var response = RetryHelper.ExecuteWithRetry(() =>
                         {
-                            string token = m_objTokenHandler.GetToken(ref lamdaError);
-                            if (!string.IsNullOrEmpty(lamdaError))
+                            string token = m_objTokenHandler.GetToken(ref lambdaError);
+                            if (!string.IsNullOrEmpty(lambdaError))
                             {
                                 m_objLogger.WriteLog("Error: Not able to get access token");
-                                return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lamdaError };
+                                return new RestResponse { StatusCode = HttpStatusCode.Unauthorized, Content = lambdaError };
                             }
                             var request = new RestRequest(url, Method.Get);
                             request.AddHeader("Authorization", "Bearer " + token);
@@ -730,25 +730,25 @@ namespace MOCommunicator
 
         public List<PermissionModel> GetFilePermissions(string driveId, string fileId, ref string error)
         {
-            string lamdaError;
+            string lambdaError;
             try
             {
                 string url = $"https://graph.microsoft.com/v1.0/drives/{driveId}/items/{fileId}/permissions";
                 var client = new RestClient(url);
-                 lamdaError = string.Empty;
+                 lambdaError = string.Empty;
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
-                    string token = m_objTokenHandler.GetToken(ref lamdaError);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    string token = m_objTokenHandler.GetToken(ref lambdaError);
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        lamdaError = "Failed to get access token: " + lamdaError;
+                        lambdaError = "Failed to get access token: " + lambdaError;
                     }
                     var request = new RestRequest("", Method.Get);
                     request.AddHeader("Authorization", "Bearer " + token);
 
                     return client.Execute(request);
                 }, ref error, m_objLogger, null, 3, 10000);
-                lamdaError = error;
+                lambdaError = error;
 
 
                 var DataContent = response.Content;
