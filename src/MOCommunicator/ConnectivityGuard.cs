@@ -22,7 +22,7 @@ namespace MOCommunicator
         {
             Timeout = TimeSpan.FromSeconds(5)
         };
-        public static void WaitUntilInternetAvailable(LogGenerator logger, LocalOprations.CExecutionHandlerForBackend m_CExeHandler = null)
+        public static void WaitUntilInternetAvailable(LogGenerator logger, LocalOprations.CExecutionHandlerForBackend cExecutionHandler = null)
         {
             bool retryLogged = false;
 
@@ -39,7 +39,7 @@ namespace MOCommunicator
                         }
                         break;
                     }
-                        if (m_CExeHandler != null && m_CExeHandler.GetCurrentJobStatus() == StatusEnum.InternetLost)
+                        if (cExecutionHandler != null && cExecutionHandler.GetCurrentJobStatus() == StatusEnum.InternetLost)
                         {
                             break;
                         }
@@ -100,7 +100,7 @@ namespace MOCommunicator
         /// <param name="Remark">The Remarks of the current exicution</param>
         /// <param name="logger">Objects to manage log generation and logging</param>
         public static void IsInternetUpdate(string jobId,string sourceUserId,TypeEnum type,
-                                            StatusEnum newStatus,string Remark, LogGenerator logger , LocalOprations.CExecutionHandlerForBackend m_CExecution = null)
+                                            StatusEnum newStatus,string Remark, LogGenerator logger , LocalOprations.CExecutionHandlerForBackend cExecutionHandler = null)
         {
             if (!IsInternetAvailable(logger))
             {
